@@ -1,0 +1,49 @@
+using System.Collections.Generic;
+using Microsoft.Win32;
+using Quadelio.Blackreef.Core.Models;
+
+namespace WsaLauncher;
+
+/// <summary>
+/// Lists Android apps from the current user's Uninstall registry key.
+/// </summary>
+internal class WsaRegistryReader
+{
+    public static IDictionary<string, WsaAppInfo> GetInstalledWsaApps()
+    {
+        using var subKeySoftV5 = Registry.CurrentUser.OpenSubKey(WsaConstants.UninstallRegistryPath);
+
+        // With no Uninstall key the result is an empty dictionary, never null.
+        if (subKeySoftV5 == null)
+        {
+            return new Dictionary<string, WsaAppInfo>();
+        }
+
+        var appDict = new Dictionary<string, WsaAppInfo>();
+        var subKeyNames = subKeySoftV5.GetSubKeyNames();
+        foreach (var subKeyName in subKeyNames)
+        {
+            if (string.IsNullOrWhiteSpace(subKeyName))
+            {
+                continue;
+            }
+            var key = subKeySoftV5.OpenSubKey(subKeyName);
+            // Only entries that carry an AndroidPackageName value count as Android apps; other
+            // programs are skipped.
+            if (key?.GetValue("AndroidPackageName") == null)
+            {
+                continue;
+            }
+
+            var info = new WsaAppInfo()
+            {
+                PackageName = subKeyName,
+                IconPath = key.GetValue("DisplayIcon") as string ?? string.Empty,
+                AppName = key.GetValue("DisplayName") as string ?? string.Empty
+            };
+            appDict[subKeyName] = info;
+        }
+
+        return appDict;
+    }
+}
