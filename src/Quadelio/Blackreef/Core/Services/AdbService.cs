@@ -434,9 +434,8 @@ public class AdbService : IAdbService
             await Task.Run(() =>
             {
                 using var service = new SyncService(_client, _deviceData);
-                // OpenWrite does not truncate. Pulling a smaller file over a larger existing one
-                // leaves the old trailing bytes in place.
-                using var stream = File.OpenWrite(saveFilePath);
+                // Create truncates, so no old trailing bytes stay behind a smaller pulled file.
+                using var stream = File.Create(saveFilePath);
                 service.Pull(androidFilePath, stream, null, ctx);
             });
             return true;
@@ -495,9 +494,8 @@ public class AdbService : IAdbService
             {
                 using var service = new SyncService(_client, _deviceData);
                 using var stream = File.OpenRead(localFilePath);
-                // The mode is passed as decimal 444 and not octal 0444, so the permission bits on
-                // the device come from that decimal value.
-                service.Push(stream, androidFilePath, 444, DateTimeOffset.Now, null, ctx);
+                // The mode is octal 0444 (r--r--r--), written in binary as C# has no octal literal.
+                service.Push(stream, androidFilePath, 0b100_100_100, DateTimeOffset.Now, null, ctx);
             });
             return true;
         }
