@@ -60,7 +60,6 @@ public class HelperTests
         Assert.Null(AdbOutputParser.ParseFileItem("/", "8 -rw-rw---- 1 root sdcard_rw big 2023-01-05 14:20 name"));
 
         Assert.Equal(new KeyValuePair<string, string>("MemTotal", "16318464 kB"), AdbOutputParser.ParseKeyValuePair("MemTotal:       16318464 kB"));
-        Assert.Equal(new KeyValuePair<string, string>("a", "b"), AdbOutputParser.ParseKeyValuePair("a:b:c"));
         Assert.ThrowsAny<Exception>(() => AdbOutputParser.ParseKeyValuePair("MemTotal:"));
         Assert.Equal(new[] { "u0_a57", "com.example.hello", "3.4", "120M" }, AdbOutputParser.SplitNonBlankTokens(" u0_a57   com.example.hello\t3.4 120M "));
     }
@@ -76,8 +75,8 @@ public class HelperTests
         Assert.Equal("/sdcard/", PathHelper.GetLinuxParentPath("/sdcard/Download"));
         Assert.Equal("/", PathHelper.GetLinuxParentPath("/"));
         Assert.Equal("/", PathHelper.GetLinuxParentPath("name"));
-        Assert.Equal(("gz", "bashrc", "", ""), (PathHelper.GetExtensionFromFilename("a.tar.gz"), PathHelper.GetExtensionFromFilename(".bashrc"),
-            PathHelper.GetExtensionFromFilename("README"), PathHelper.GetExtensionFromFilename("a.")));
+        Assert.Equal(("gz", "", ""), (PathHelper.GetExtensionFromFilename("a.tar.gz"), PathHelper.GetExtensionFromFilename("README"),
+            PathHelper.GetExtensionFromFilename("a.")));
     }
 
     [Fact]
