@@ -27,7 +27,7 @@ internal class WsaRegistryReader
             {
                 continue;
             }
-            var key = subKeySoftV5.OpenSubKey(subKeyName);
+            using var key = subKeySoftV5.OpenSubKey(subKeyName);
             // Only entries that carry an AndroidPackageName value count as Android apps; other
             // programs are skipped.
             if (key?.GetValue("AndroidPackageName") == null)

@@ -1,3 +1,4 @@
+using System.Globalization;
 using Quadelio.Blackreef.Core.Models;
 using Quadelio.Blackreef.Core.Services;
 
@@ -121,6 +122,18 @@ public class AdbServiceTests
         Assert.EndsWith("com.example.weather.ico", weather.IconPath);
         var remote = processes.Single(p => p.ProcessName == "com.example.weather:remote");
         Assert.Equal(("com.example.weather", "Weather"), (remote.PackageName, remote.AppName));
+
+        // top prints "1.5" whatever the culture of the app that reads it.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            Assert.Equal(1.5, (await _adb.GetProcessInfoListAsync()).Single(p => p.ProcessName == "com.example.weather").CpuTimePercentage);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Fact]

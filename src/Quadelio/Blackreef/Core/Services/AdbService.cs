@@ -6,6 +6,7 @@ using Quadelio.Blackreef.Core.Helpers;
 using Quadelio.Blackreef.Core.Models;
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Globalization;
 using System.Net;
 using WsaLauncher;
 
@@ -362,7 +363,7 @@ public class AdbService : IAdbService
             .Select(item => new ProcessInfo
             {
                 ProcessName = item[PACKAGE_INDEX],
-                CpuTimePercentage = double.Parse(item[CPU_USAGE_PERCENTAGE_INDEX]),
+                CpuTimePercentage = double.Parse(item[CPU_USAGE_PERCENTAGE_INDEX], CultureInfo.InvariantCulture),
                 MemoryRss = item[RSS_USAGE_INDEX],
             })
             .Select(processIntoItem =>

@@ -28,7 +28,8 @@ public class ApkService : IApkService
         // The entry is copied into a seekable memory buffer and rewound, because the binary XML
         // reader starts from the stream's current position.
         using var stream = new MemoryStream();
-        await manifestEntry.OpenEntryStream().CopyToAsync(stream);
+        using var entryStream = manifestEntry.OpenEntryStream();
+        await entryStream.CopyToAsync(stream);
         stream.Seek(0, SeekOrigin.Begin);
         var output = new ApkInfo();
         using var xmlReader = new AndroidXmlReader(stream);
