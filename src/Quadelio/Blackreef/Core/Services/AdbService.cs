@@ -201,21 +201,20 @@ public class AdbService : IAdbService
         // The three commands print one value per line, and empty entries are dropped. If any
         // getprop prints nothing, the later values move up an index, and fewer than three lines
         // throws IndexOutOfRangeException.
-        var arrStrs = outputReceiver.ToString().Split(Environment.NewLine.ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
-        basicInfo.AndroidVersion = arrStrs[0];
-        basicInfo.BuildId = arrStrs[1];
-        basicInfo.KernelVersion = arrStrs[2];
+        var lines = outputReceiver.ToString().Split(Environment.NewLine.ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+        basicInfo.AndroidVersion = lines[0];
+        basicInfo.BuildId = lines[1];
+        basicInfo.KernelVersion = lines[2];
         // The same receiver is reused for the second command. Flush comes before it so the meminfo
         // output is read on its own.
         outputReceiver.Flush();
         await _client.ExecuteRemoteCommandAsync("cat /proc/meminfo | grep MemTotal", _deviceData, outputReceiver, ctx);
         var output = outputReceiver.ToString();
-        var num = AdbOutputParser.ParseKeyValuePair(output).Value;
+        var memTotal = AdbOutputParser.ParseKeyValuePair(output).Value;
         // MemTotal is given in kB, and dividing by 1024 with integer division gives MB. Example:
         // "16318464 kB" gives 16318464 / 1024 = 15936 MB. A missing line or text that is not a
         // number throws.
-        var longV = long.Parse(StringExtensions.TrimSuffix(num, " kB"));
-        basicInfo.TotalMemoryMb = longV / 1024;
+        basicInfo.TotalMemoryMb = long.Parse(StringExtensions.TrimSuffix(memTotal, " kB")) / 1024;
         return basicInfo;
     }
 
@@ -238,18 +237,18 @@ public class AdbService : IAdbService
         // snapshot from that moment.
         var activeProcesses = await GetActiveBasicPackageId();
         var activeProcessSet = activeProcesses.ToHashSet();
-        var task1 = Task.Run(() =>
+        return await Task.Run(() =>
         {
             var pm = new PackageManager(_client, _deviceData, true);
-            var ret = pm.Packages.Keys;
+            var packageIds = pm.Packages.Keys;
             // The dictionary is filled before the tasks run. Each task then only reads its own key
             // and changes that entry's fields, so no two tasks write to the same item.
             var retConcurrentDictionary = new ConcurrentDictionary<string, WsaAppInfo>();
-            foreach (var appName in ret)
+            foreach (var packageId in packageIds)
             {
-                retConcurrentDictionary[appName] = new() { PackageName = appName };
+                retConcurrentDictionary[packageId] = new() { PackageName = packageId };
             }
-            var list = ret.Select(item => Task.Run(() =>
+            var lookups = packageIds.Select(item => Task.Run(() =>
             {
                 var wsaAppInfo = retConcurrentDictionary[item];
                 wsaAppInfo.Version = pm.GetVersionInfo(item).VersionName;
@@ -259,11 +258,9 @@ public class AdbService : IAdbService
             })).ToArray();
             // This blocks a thread-pool thread until every per-package lookup is done. If any
             // lookup throws, WaitAll throws an AggregateException, and the whole list fails.
-            Task.WaitAll(list);
+            Task.WaitAll(lookups);
             return retConcurrentDictionary.Values.ToList();
         });
-        var retList = await task1;
-        return retList;
     }
 
     public async Task StartAppAsync(string packageId)
@@ -366,15 +363,15 @@ public class AdbService : IAdbService
                 CpuTimePercentage = double.Parse(item[CPU_USAGE_PERCENTAGE_INDEX], CultureInfo.InvariantCulture),
                 MemoryRss = item[RSS_USAGE_INDEX],
             })
-            .Select(processIntoItem =>
+            .Select(processInfo =>
             {
                 // The text after ':' names a sub-process of the same package. Example:
                 // "com.foo:remote" maps to the package "com.foo".
-                var pPackageName = processIntoItem.ProcessName.Split(':').First();
-                processIntoItem.PackageName = pPackageName;
-                processIntoItem.AppName = _wsaService.GetAppNameByPackageId(pPackageName);
-                processIntoItem.IconPath = _wsaService.GetAppIconPathByPackageId(pPackageName);
-                return processIntoItem;
+                var packageName = processInfo.ProcessName.Split(':').First();
+                processInfo.PackageName = packageName;
+                processInfo.AppName = _wsaService.GetAppNameByPackageId(packageName);
+                processInfo.IconPath = _wsaService.GetAppIconPathByPackageId(packageName);
+                return processInfo;
             })
             .ToList();
     }
