@@ -14,12 +14,12 @@ internal class AdbOutputParser
 {
     /// <summary>
     /// Splits on every ':' and keeps only the first two parts, so "a:b:c" yields ("a","b"); a line
-    /// with no value throws on f[1].
+    /// with no value throws on parts[1].
     /// </summary>
     public static KeyValuePair<string, string> ParseKeyValuePair(string s)
     {
-        var f = s.Split(new[] { ':' }, StringSplitOptions.RemoveEmptyEntries);
-        return new KeyValuePair<string, string>(f[0].Trim(), f[1].Trim());
+        var parts = s.Split(new[] { ':' }, StringSplitOptions.RemoveEmptyEntries);
+        return new KeyValuePair<string, string>(parts[0].Trim(), parts[1].Trim());
     }
 
     public static List<string> SplitNonBlankTokens(string s)
@@ -36,17 +36,17 @@ internal class AdbOutputParser
         {
             return null;
         }
-        var fs = SplitNonBlankTokens(s);
+        var tokens = SplitNonBlankTokens(s);
         var res = new FileItem { ParentPath = parentPath };
 
         // A usable listing line needs at least 9 tokens; shorter lines are not entries.
-        if (fs.Count < 9)
+        if (tokens.Count < 9)
             return null;
         try
         {
             // The mode string is read from token 1, not token 0, so this expects one extra leading
             // column before the permissions.
-            var fileType = fs[1];
+            var fileType = tokens[1];
             if (fileType[0] == 'd') // directory
             {
                 res.Type = FileItemType.Directory;
@@ -61,13 +61,13 @@ internal class AdbOutputParser
                 res.Type = FileItemType.Unknown;
                 return res;
             }
-            res.Size = long.Parse(fs[5]);
+            res.Size = long.Parse(tokens[5]);
             // Date and time sit in tokens 6 and 7, e.g. "2023-01-05 14:20".
-            var t = fs[6] + " " + fs[7];
-            res.LastModifiedTime = DateTime.Parse(t);
+            var dateTimeText = tokens[6] + " " + tokens[7];
+            res.LastModifiedTime = DateTime.Parse(dateTimeText);
             // The name is taken from the raw line after the date/time text rather than from
             // tokens, so names with spaces survive; escaped "\ " becomes a plain space.
-            res.Filename = s[(s.IndexOf(t, StringComparison.Ordinal) + t.Length)..].TrimStart().Replace("\\ ", " ");
+            res.Filename = s[(s.IndexOf(dateTimeText, StringComparison.Ordinal) + dateTimeText.Length)..].TrimStart().Replace("\\ ", " ");
             if (res.Type == FileItemType.File)
             {
                 res.Extension = PathHelper.GetExtensionFromFilename(res.Filename);

@@ -11,23 +11,23 @@ internal class WsaRegistryReader
 {
     public static IDictionary<string, WsaAppInfo> GetInstalledWsaApps()
     {
-        using var subKeySoftV5 = Registry.CurrentUser.OpenSubKey(WsaConstants.UninstallRegistryPath);
+        using var uninstallKey = Registry.CurrentUser.OpenSubKey(WsaConstants.UninstallRegistryPath);
 
         // With no Uninstall key the result is an empty dictionary, never null.
-        if (subKeySoftV5 == null)
+        if (uninstallKey == null)
         {
             return new Dictionary<string, WsaAppInfo>();
         }
 
         var appDict = new Dictionary<string, WsaAppInfo>();
-        var subKeyNames = subKeySoftV5.GetSubKeyNames();
+        var subKeyNames = uninstallKey.GetSubKeyNames();
         foreach (var subKeyName in subKeyNames)
         {
             if (string.IsNullOrWhiteSpace(subKeyName))
             {
                 continue;
             }
-            using var key = subKeySoftV5.OpenSubKey(subKeyName);
+            using var key = uninstallKey.OpenSubKey(subKeyName);
             // Only entries that carry an AndroidPackageName value count as Android apps; other
             // programs are skipped.
             if (key?.GetValue("AndroidPackageName") == null)

@@ -27,11 +27,11 @@ public class WsaService : IWsaService
     /// This starts empty and is replaced as a whole by LoadWsaAppInfoDict, so lookups before the
     /// first load finish find nothing.
     /// </summary>
-    private IDictionary<string, WsaAppInfo> _wsaAppInfoList;
+    private IDictionary<string, WsaAppInfo> _wsaAppInfoDict;
 
     public WsaService()
     {
-        _wsaAppInfoList = new ConcurrentDictionary<string, WsaAppInfo>();
+        _wsaAppInfoDict = new ConcurrentDictionary<string, WsaAppInfo>();
     }
 
     public void LaunchWsaSetting()
@@ -82,7 +82,7 @@ public class WsaService : IWsaService
             return null;
         }
 
-        return _wsaAppInfoList.TryGetValue(packageId, out var info) ? info : null;
+        return _wsaAppInfoDict.TryGetValue(packageId, out var info) ? info : null;
     }
 
     public string GetAppNameByPackageId(string packageId)
@@ -134,7 +134,7 @@ public class WsaService : IWsaService
                       // it.
                       if (t.Status == TaskStatus.RanToCompletion && t.Result != null)
                       {
-                          _wsaAppInfoList = t.Result;
+                          _wsaAppInfoDict = t.Result;
                       }
 
                       // The release runs in the continuation whatever the outcome, so a failed
