@@ -40,7 +40,7 @@ public class WsaService : IWsaService
         var info = new ProcessStartInfo
         {
             UseShellExecute = true,
-            FileName = @"shell:appsFolder\MicrosoftCorporationII.WindowsSubsystemForAndroid_8wekyb3d8bbwe!SettingsApp",
+            FileName = $@"shell:appsFolder\{WsaConstants.PackageFamilyName}!SettingsApp",
         };
         p.StartInfo = info;
         p.Start();
