@@ -22,8 +22,7 @@ public class QrCodeHelper
                 AutoRotate = true
             };
             var result = reader.Decode(source);
-            var text = result?.Text ?? string.Empty;
-            return text;
+            return result?.Text ?? string.Empty;
         }
         catch (Exception ex)
         {

@@ -19,7 +19,7 @@ public class ApkService : IApkService
     {
         using var archive = ArchiveFactory.Open(fileStream);
         // The name match ignores case and path, so only a manifest at the archive root is found.
-        var manifestEntry = archive.Entries.FirstOrDefault(entry => entry.Key.ToString().ToLower().Equals("androidmanifest.xml"));
+        var manifestEntry = archive.Entries.FirstOrDefault(entry => entry.Key.ToLower().Equals("androidmanifest.xml"));
         if (manifestEntry == null)
         {
             return null;
