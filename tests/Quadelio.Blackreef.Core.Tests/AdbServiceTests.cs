@@ -5,7 +5,7 @@ using Quadelio.Blackreef.Core.Services;
 namespace Quadelio.Blackreef.Core.Tests;
 
 /// <summary>
-/// Jobs 1–11 and 15, through AdbService as a front end joins it, against the subsystem stand-in.
+/// The adb services, through AdbService as a front end joins it, against the subsystem stand-in.
 /// </summary>
 [Collection("device")]
 public class AdbServiceTests

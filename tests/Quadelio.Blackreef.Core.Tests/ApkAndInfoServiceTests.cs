@@ -4,7 +4,7 @@ using Quadelio.Blackreef.Core.Services;
 namespace Quadelio.Blackreef.Core.Tests;
 
 /// <summary>
-/// Jobs 8 and 16: reading an APK, and the about data.
+/// Reading an APK, and the about data.
 /// </summary>
 public class ApkAndInfoServiceTests
 {

@@ -11,7 +11,7 @@ using ZXing.QrCode;
 namespace Quadelio.Blackreef.Core.Tests;
 
 /// <summary>
-/// Jobs 17–19: QR codes, crash reports, and the parsing and path rules that the adb jobs rest on.
+/// QR codes, crash reports, and the parsing and path rules that the adb services rest on.
 /// </summary>
 public class HelperTests
 {

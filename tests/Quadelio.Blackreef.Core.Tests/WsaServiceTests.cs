@@ -3,7 +3,7 @@ using Quadelio.Blackreef.Core.Services;
 namespace Quadelio.Blackreef.Core.Tests;
 
 /// <summary>
-/// Jobs 12–14: the registry lookup (keys written by the subsystem stand-in, or here as the stand-in
+/// The registry lookup (keys written by the subsystem stand-in, or here as the stand-in
 /// lays them out: a key a folder, a value a file), the desktop shortcut and the shell.
 /// </summary>
 [Collection("device")]
